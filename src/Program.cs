@@ -22,9 +22,7 @@ namespace AD_test_2
         {
             try
             {
-                // Contains matches anywhere in an argument, so a value such as a password holding
-                // "-h" also shows help and exits.
-                foreach (var arg in args.Where(arg => arg.Contains("-h") || arg.Contains("-?")))
+                foreach (var arg in args.Where(arg => arg.StartsWith("-h") || arg.StartsWith("-?")))
                 {
                     Console.WriteLine("Command-line arguments:\n");
                     Console.WriteLine("\"-s\" - Directory Context Type - DirectoryServer\nFor Example:\n{0,25}\n", "-s:<domain_controller>");
@@ -56,14 +54,12 @@ namespace AD_test_2
                 // Any argument, even an unknown one, skips the all-domains path below.
                 if (args.Length != 0)
                 {
-                    foreach (var arg in args.Where(arg => arg.Contains("-u:")))
+                    foreach (var arg in args.Where(arg => arg.StartsWith("-u:")))
                     {
-                        // Remove(0, 3) assumes the switch is at the start; "x-u:name" would keep
-                        // the extra characters.
                         userName = arg.Remove(0, 3);
                         Console.WriteLine("Username - {0}", userName);
                         // If several -p arguments are present, the last one wins.
-                        foreach (var arg2 in args.Where(arg => arg.Contains("-p:"))) password = arg2.Remove(0, 3);
+                        foreach (var arg2 in args.Where(arg => arg.StartsWith("-p:"))) password = arg2.Remove(0, 3);
                         // With -u, a missing or empty password stops the program before any
                         // lookup.
                         if (password == string.Empty)
@@ -76,7 +72,7 @@ namespace AD_test_2
                     
                     // Each -s, -f and -d argument is processed in turn, in that order of switch
                     // kind, not in command-line order.
-                    foreach (var arg in args.Where(arg => arg.Contains("-s:")))
+                    foreach (var arg in args.Where(arg => arg.StartsWith("-s:")))
                     {
                         Console.WriteLine("\n{0}", "Get domains by controller name");
                         checkPath = arg.Remove(0, 3);
@@ -101,7 +97,7 @@ namespace AD_test_2
                         else Console.WriteLine("{0,45}", "<not found>");
                     }
                   
-                    foreach (var arg in args.Where(arg => arg.Contains("-f:")))
+                    foreach (var arg in args.Where(arg => arg.StartsWith("-f:")))
                     {
                         Console.WriteLine("\n{0}", "Get domains by forest name");
                         checkPath = arg.Remove(0, 3);
@@ -124,7 +120,7 @@ namespace AD_test_2
                         else Console.WriteLine("{0,45}", "<not found>");
                     }
 
-                    foreach (var arg in args.Where(arg => arg.Contains("-d:")))
+                    foreach (var arg in args.Where(arg => arg.StartsWith("-d:")))
                     {
                         Console.WriteLine("\n{0}", "Get domain by name");
                         checkPath = arg.Remove(0, 3);
@@ -240,7 +236,6 @@ namespace AD_test_2
         public static IEnumerable<string> GetAdUsers(string domainName)
         {
             Console.WriteLine("\nGet count user from domain {0}", domainName);
-            CheckOS();
             Console.WriteLine("{0,45} - {1}", "Get Domain safe", domainName);
             Domain domain = GetDomainSafe(domainName);
             if (domain == null) yield break;
@@ -262,9 +257,7 @@ namespace AD_test_2
                     {
                         if (sre == null) continue;
                         var name = sre.Properties[AD_NAME];
-                        // Results without the attribute may give an empty collection, where
-                        // name[0] would throw instead of continuing.
-                        if (name[0] == null) continue;
+                        if (name.Count == 0) continue;
                         string user = name[0].ToString();
                         yield return user;
                     }
@@ -281,6 +274,7 @@ namespace AD_test_2
         {
             try
             {
+                CheckOS();
                 // No credentials here; the lookup runs as the current user.
                 DirectoryContext context = new DirectoryContext(DirectoryContextType.Domain, domainMame);
                 Domain domain = Domain.GetDomain(context);
