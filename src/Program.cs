@@ -88,9 +88,6 @@ namespace AD_test_2
                             foreach (var item in forest.Domains) Console.WriteLine("{0,45}", item);
                             foreach (var item in forest.Domains)
                             {
-                                // GetAdUsers opens a domain context without the -u/-p credentials,
-                                // so counting uses the current Windows identity even when the
-                                // forest was reached with given ones.
                                 Console.WriteLine("{0,45} - {1}", "Result", GetAdUsers(item.ToString()).Count());
                             }
                         }
@@ -214,11 +211,11 @@ namespace AD_test_2
             }
             catch (ActiveDirectoryServerDownException)
             {
-                yield break;
+                Console.WriteLine("\n{0}\n", "ActiveDirectoryServerDownException");
             }
             catch (ActiveDirectoryOperationException)
             {
-                yield break;
+                Console.WriteLine("\n{0}\n", "ActiveDirectoryOperationException");
             }
             catch (Exception ex)
             {
@@ -237,7 +234,7 @@ namespace AD_test_2
         {
             Console.WriteLine("\nGet count user from domain {0}", domainName);
             Console.WriteLine("{0,45} - {1}", "Get Domain safe", domainName);
-            Domain domain = GetDomainSafe(domainName);
+            using Domain domain = GetDomainSafe(domainName);
             if (domain == null) yield break;
             using DirectoryEntry adAuth = domain.GetDirectoryEntry();
             using DirectorySearcher searcher = new DirectorySearcher(adAuth);
@@ -275,8 +272,7 @@ namespace AD_test_2
             try
             {
                 CheckOS();
-                // No credentials here; the lookup runs as the current user.
-                DirectoryContext context = new DirectoryContext(DirectoryContextType.Domain, domainMame);
+                DirectoryContext context = userName != string.Empty ? new DirectoryContext(DirectoryContextType.Domain, domainMame, userName, password) : new DirectoryContext(DirectoryContextType.Domain, domainMame);
                 Domain domain = Domain.GetDomain(context);
                 return domain;
             }

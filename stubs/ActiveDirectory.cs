@@ -51,7 +51,7 @@ namespace System.DirectoryServices.ActiveDirectory
         }
     }
 
-    internal class Domain
+    internal class Domain : IDisposable
     {
         private readonly string[] record;
 
@@ -99,6 +99,11 @@ namespace System.DirectoryServices.ActiveDirectory
         public DirectoryEntry GetDirectoryEntry()
         {
             return new DirectoryEntry("LDAP://" + Name);
+        }
+
+        // Holds no handle to release.
+        public void Dispose()
+        {
         }
 
         public override string ToString()
