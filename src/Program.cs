@@ -267,12 +267,12 @@ namespace AD_test_2
         /// Returns null when the platform is unsupported or the domain cannot be found; other
         /// directory errors propagate to the caller.
         /// </summary>
-        private static Domain GetDomainSafe(string domainMame)
+        private static Domain GetDomainSafe(string domainName)
         {
             try
             {
                 CheckOS();
-                DirectoryContext context = userName != string.Empty ? new DirectoryContext(DirectoryContextType.Domain, domainMame, userName, password) : new DirectoryContext(DirectoryContextType.Domain, domainMame);
+                DirectoryContext context = userName != string.Empty ? new DirectoryContext(DirectoryContextType.Domain, domainName, userName, password) : new DirectoryContext(DirectoryContextType.Domain, domainName);
                 Domain domain = Domain.GetDomain(context);
                 return domain;
             }
