@@ -255,8 +255,7 @@ namespace AD_test_2
                         if (sre == null) continue;
                         var name = sre.Properties[AD_NAME];
                         if (name.Count == 0) continue;
-                        string user = name[0].ToString();
-                        yield return user;
+                        yield return name[0].ToString();
                     }
                     Console.WriteLine("{0,45}", "Search end");
                 }
@@ -273,8 +272,7 @@ namespace AD_test_2
             {
                 CheckOS();
                 DirectoryContext context = userName != string.Empty ? new DirectoryContext(DirectoryContextType.Domain, domainName, userName, password) : new DirectoryContext(DirectoryContextType.Domain, domainName);
-                Domain domain = Domain.GetDomain(context);
-                return domain;
+                return Domain.GetDomain(context);
             }
             catch (PlatformNotSupportedException)
             {
