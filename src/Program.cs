@@ -241,7 +241,7 @@ namespace AD_test_2
             {
                 // objectCategory=person excludes computer accounts, which also have
                 // objectClass=user.
-                searcher.Filter = "(&(objectClass=user)(objectCategory=person)" + string.Empty + ")";
+                searcher.Filter = "(&(objectClass=user)(objectCategory=person))";
                 // A nonzero PageSize turns on paged search, so results beyond the server's
                 // per-query limit are still returned.
                 searcher.PageSize = 1000;
